@@ -90,7 +90,7 @@ internal sealed class AgentClient
         // Unlike the other calls this uses EnsureSuccessStatusCode, so a failed subscribe surfaces
         // as HttpRequestException rather than ApiException, and any error body is not read.
         resp.EnsureSuccessStatusCode();
-        await using var stream = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+        using var stream = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
         using var reader = new StreamReader(stream);
         while (!ct.IsCancellationRequested)
         {

@@ -73,16 +73,15 @@ sealed class LogFile
                 // respects MaxBytes.
                 if (written < 0)
                     written = File.Exists(FilePath) ? new FileInfo(FilePath).Length : 0;
+                var bytes = Encoding.UTF8.GetByteCount(chunk);
                 // Rotate only at a line boundary, so no entry is ever cut in half.
-                if (written + chunk.Length > MaxBytes)
+                if (written + bytes > MaxBytes)
                 {
                     Rotate(FilePath);
                     written = 0;
                 }
                 File.AppendAllText(FilePath, chunk);
-                // The size check above uses chunk.Length, a char count, while this adds bytes; the
-                // two differ for non-ASCII text.
-                written += Encoding.UTF8.GetByteCount(chunk);
+                written += bytes;
             }
             catch
             {

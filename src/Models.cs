@@ -66,3 +66,30 @@ internal sealed record ModelStatus(
     [property: JsonPropertyName("downloadedBytes")] long DownloadedBytes,
     [property: JsonPropertyName("totalBytes")] long TotalBytes,
     [property: JsonPropertyName("error")] string? Error);
+
+// Requests the agent repeats in its activity frames until they are dealt with; each id is acted on
+// once.
+
+/// <summary>
+/// Asks the tray to pick a folder to share; servers, when sent, scope the new root.
+/// </summary>
+internal sealed record PickFolderRequest(
+    [property: JsonPropertyName("id")] string Id,
+    [property: JsonPropertyName("servers")] List<string>? Servers = null);
+
+/// <summary>A notice to show on the desktop.</summary>
+internal sealed record DesktopNotice(
+    [property: JsonPropertyName("id")] string Id,
+    [property: JsonPropertyName("title")] string Title,
+    [property: JsonPropertyName("body")] string Body);
+
+/// <summary>A message for this machine's user; clicking it opens the window.</summary>
+internal sealed record ImRequest(
+    [property: JsonPropertyName("id")] string Id,
+    [property: JsonPropertyName("from")] string From,
+    [property: JsonPropertyName("text")] string Text);
+
+/// <summary>Asks the window to open at a route.</summary>
+internal sealed record PopoutRequest(
+    [property: JsonPropertyName("id")] string Id,
+    [property: JsonPropertyName("route")] string Route);

@@ -14,6 +14,7 @@ static class Program
         if (args.Length > 0 && args[0] == "report-receiver") name = "report-receiver";
         switch (name)
         {
+            case "bridge-agent": return Agent.Run();
             case "bridge-tailnet": return TailnetClient.Run(args);
             case "Bridge": return Window(args);
             default:

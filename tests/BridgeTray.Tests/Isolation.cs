@@ -54,26 +54,28 @@ namespace BridgeTray.Tests
             }
         }
 
-        /// <summary>Kills a process and everything it started, children first found through /proc.</summary>
-        public static void KillTree(int pid)
+        /// <summary>The processes whose environment holds this variable's value: a tray and all it
+        /// started, even once the tray is gone. With their command lines, from /proc.</summary>
+        public static List<(int Pid, string CommandLine)> StartedWith(string variable, string value)
         {
-            var parents = new Dictionary<int, int>();
+            var found = new List<(int, string)>();
             foreach (var dir in Directory.GetDirectories("/proc"))
             {
                 try
                 {
-                    var stat = File.ReadAllText(Path.Combine(dir, "stat"));
-                    var fields = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ');
-                    parents[int.Parse(Path.GetFileName(dir))] = int.Parse(fields[1]);
+                    if (!File.ReadAllText(Path.Combine(dir, "environ")).Split('\0').Contains(variable + "=" + value)) continue;
+                    found.Add((int.Parse(Path.GetFileName(dir)), File.ReadAllText(Path.Combine(dir, "cmdline")).Replace('\0', ' ')));
                 }
                 catch { }
             }
-            var tree = new List<int> { pid };
-            for (var i = 0; i < tree.Count; i++)
-                tree.AddRange(parents.Where(p => p.Value == tree[i]).Select(p => p.Key));
-            foreach (var p in tree)
+            return found;
+        }
+
+        public static void Kill(IEnumerable<int> pids)
+        {
+            foreach (var pid in pids)
             {
-                try { using var process = Process.GetProcessById(p); process.Kill(); process.WaitForExit(5000); } catch { }
+                try { using var process = Process.GetProcessById(pid); process.Kill(); process.WaitForExit(5000); } catch { }
             }
         }
     }

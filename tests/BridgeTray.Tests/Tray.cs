@@ -8,7 +8,8 @@ namespace BridgeTray.Tests;
 /// <summary>
 /// BridgeTray.exe started the way a user starts it, with an invite link so that it opens the window
 /// stand-in, which writes the control API's port and token to desktop.log. Each has its own user
-/// folders, port and agent pipe name; disposing it kills it and everything it started.
+/// folders, port and agent pipe name; disposing it kills it and everything it started, found by
+/// those folders in their environment.
 /// </summary>
 sealed class Tray : IDisposable
 {
@@ -64,9 +65,32 @@ sealed class Tray : IDisposable
 
     public bool HasExited => process.HasExited;
 
+    /// <summary>Kills the programs the tray started whose command line names <paramref name="program"/>.</summary>
+    public void Kill(string program) =>
+        Isolation.Kill(Isolation.StartedWith("XDG_DATA_HOME", DataHome).Where(p => p.CommandLine.Contains(program)).Select(p => p.Pid));
+
+    /// <summary>Sends one request straight to the agent the tray started, on its pipe.</summary>
+    public (int Status, string Body) CallAgent(string method, string path, string json = "")
+    {
+        using var pipe = new System.IO.Pipes.NamedPipeClientStream(".", Pipe, System.IO.Pipes.PipeDirection.InOut);
+        pipe.Connect(5000);
+        var request = Encoding.UTF8.GetBytes($"{method} {path} HTTP/1.1\r\nHost: agent\r\nContent-Length: {Encoding.UTF8.GetByteCount(json)}\r\n\r\n{json}");
+        pipe.Write(request, 0, request.Length);
+        var reply = new StreamReader(pipe).ReadToEnd();
+        return (int.Parse(reply.Split(' ')[1]), reply.Substring(reply.IndexOf("\r\n\r\n", StringComparison.Ordinal) + 4));
+    }
+
+    /// <summary>Runs with the tray's agent pipe as this process's, for the tray's own AgentClient.</summary>
+    public T WithAgent<T>(Func<AgentClient, Task<T>> call)
+    {
+        var result = default(T)!;
+        Isolation.WithEnv("AGENT_SOCKET", Pipe, () => result = call(new AgentClient()).GetAwaiter().GetResult());
+        return result;
+    }
+
     public void Dispose()
     {
-        Isolation.KillTree(process.Id);
+        Isolation.Kill(Isolation.StartedWith("XDG_DATA_HOME", DataHome).Select(p => p.Pid));
         process.Dispose();
     }
 }

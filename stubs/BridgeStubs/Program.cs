@@ -16,6 +16,9 @@ static class Program
         {
             case "bridge-agent": return Agent.Run();
             case "bridge-tailnet": return TailnetClient.Run(args);
+            case "headscale": return Daemons.Headscale();
+            case "tailnet-sidecar": return Daemons.Sidecar();
+            case "bridge-server": return Daemons.Server();
             case "Bridge": return Window(args);
             default:
                 Console.Error.WriteLine($"{name}: not a program this stand-in plays");

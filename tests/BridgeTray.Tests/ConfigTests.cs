@@ -44,4 +44,18 @@ public class ConfigTests
         Config.Profile, Config.OnboardingPort, Config.HostedPortsFor(0).Headscale, Config.HostedPortsFor(0).Server,
         Config.AgentPipeName, Config.TailnetServiceName,
         Config.TrayStateDir.Substring(Config.TrayStateDir.Length - Path.Combine("Bridge", "staging").Length)));
+
+    [Fact]
+    public void EachHostedSlotAboveZeroOwnsABlockOfTenPortsAndASiblingFolder()
+    {
+        var slot1 = Config.HostedPortsFor(1);
+        Assert.Equal((2800, 2801, 2802, 2807), (slot1.Headscale, slot1.Sidecar, slot1.Socks, slot1.Server));
+        Assert.Equal(2827, Config.HostedPortsFor(3).Server);
+        Assert.Equal(new[] { 2807 }, slot1.Admitted);
+        WithEnv("PORT", "4000", () => Assert.Equal(new[] { 5173, 4000 }, Config.HostedPortsFor(0).Admitted));
+
+        Assert.Equal(Config.ServerStateDirFor(0) + ".2", Config.ServerStateDirFor(2));
+        Assert.Equal(Config.TailnetServerStateDirFor(0) + ".2", Config.TailnetServerStateDirFor(2));
+        WithEnv("BRIDGE_STATE_DIR", "/srv/bridge", () => Assert.Equal("/srv/bridge.1", Config.ServerStateDirFor(1)));
+    }
 }

@@ -20,6 +20,7 @@ static class Program
             case "tailnet-sidecar": return Daemons.Sidecar();
             case "bridge-server": return Daemons.Server();
             case "Bridge": return Window(args);
+            case "report-receiver": return ReportReceiver.Run(args);
             default:
                 Console.Error.WriteLine($"{name}: not a program this stand-in plays");
                 return 2;

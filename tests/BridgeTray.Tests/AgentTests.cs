@@ -44,6 +44,11 @@ public class AgentTests
         Assert.Equal(200, tray.Call("POST", "/servers/a/roots/scope", new { root = folder, shared = true }).Status);
         Assert.Equal("[\"b\",\"a\"]", tray.Call("GET", "/roots").Json.GetProperty("roots")[0].GetProperty("servers").GetRawText());
         Assert.Equal(400, tray.Call("POST", "/servers/a/roots/scope", new { root = "/not/shared", shared = true }).Status);
+
+        // Unsharing from the last server stops the share, rather than leaving the list that means every server.
+        tray.Call("POST", "/servers/a/roots/scope", new { root = folder, shared = false });
+        Assert.Equal(200, tray.Call("POST", "/servers/b/roots/scope", new { root = folder, shared = false }).Status);
+        Assert.Equal(0, tray.Call("GET", "/roots").Json.GetProperty("roots").GetArrayLength());
     }
 
     [Fact]

@@ -56,14 +56,20 @@ public class JoinedTests
     }
 
     [Fact]
-    public void DiagnosticsListTheTailnetClientAndAHostedPortsOwner()
+    public void DiagnosticsListTheTailnetClientAHostedPortsOwnerAndWhatAResetRemoves()
     {
+        string serverState = "";
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         try
         {
-            using var tray = new Tray(t => Store(t, "[{\"id\":\"hosted-0\",\"url\":\"http://127.0.0.1\",\"enabled\":false,\"hostedSlot\":0}]"),
+            using var tray = new Tray(t =>
+                {
+                    Store(t, "[{\"id\":\"hosted-0\",\"url\":\"http://127.0.0.1\",\"enabled\":false,\"hostedSlot\":0}]");
+                    serverState = Directory.CreateDirectory(Path.Combine(t.DataHome, "Bridge", "server", "default")).FullName;
+                    File.WriteAllText(Path.Combine(serverState, "bridge.db"), "");
+                },
                 env: new() { ["PORT"] = port.ToString() });
             tray.Call("POST", "/invite", new { key = TailnetKey });
             Eventually(() => tray.Call("GET", "/diagnostics").Json.GetProperty("tailnet").GetProperty("running").GetBoolean(), "the client runs");
@@ -74,6 +80,10 @@ public class JoinedTests
             Assert.Equal(port, server.GetProperty("port").GetInt32());
             Assert.EndsWith($"({Process.GetCurrentProcess().Id})", server.GetProperty("owner").GetString());
             Assert.Equal("tailscale is not installed.", diagnostics.GetProperty("tailscale").GetString());
+            Assert.Contains(diagnostics.GetProperty("hosted")[0].GetProperty("removes").EnumerateArray(), t => t.GetProperty("Path").GetString() == serverState);
+            var reset = diagnostics.GetProperty("reset");
+            Assert.Contains(reset.GetProperty("removes").EnumerateArray(), t => t.GetProperty("Path").GetString() == Path.Combine(tray.DataHome, "Bridge", "servers.json"));
+            Assert.NotEqual(0, reset.GetProperty("keeps").GetArrayLength());
         }
         finally
         {

@@ -139,12 +139,15 @@ internal static class ProblemReport
         return result;
     }
 
-    /// The same treatment for nested values: dictionaries and lists are walked, and
-    /// only strings are masked — numbers, booleans and keys pass through untouched.
+    /// The same treatment for nested values: dictionaries, lists and parsed JSON are walked,
+    /// and only strings are masked — numbers, booleans and keys pass through untouched.
     public static object? RedactValue(object? value) => value switch
     {
         null => null,
         string s => Redact(s),
+        JsonElement { ValueKind: JsonValueKind.String } j => Redact(j.GetString()!),
+        JsonElement { ValueKind: JsonValueKind.Object } j => j.EnumerateObject().ToDictionary(p => p.Name, p => RedactValue(p.Value)),
+        JsonElement { ValueKind: JsonValueKind.Array } j => j.EnumerateArray().Select(e => RedactValue(e)).ToList(),
         System.Collections.IDictionary d => d.Keys.Cast<object>()
             .ToDictionary(k => k.ToString() ?? "", k => RedactValue(d[k])),
         System.Collections.IEnumerable e => e.Cast<object>().Select(RedactValue).ToList(),

@@ -23,6 +23,7 @@ public class ReportTests
                    {
                        var logs = Directory.CreateDirectory(Path.Combine(t.DataHome, "Bridge", "logs", "default")).FullName;
                        File.WriteAllText(Path.Combine(logs, "secret.log"), "joined with tskey-auth-k3y and authkey=ABCDEFGHIJKLMNOPQRSTUV\n");
+                       File.WriteAllText(Path.Combine(t.DataHome, "Bridge", "servers.json"), "[{\"id\":\"a\",\"url\":\"https://a.example\",\"authKey\":\"tskey-auth-s4ved\"}]");
                    }, env: new() { ["BRIDGE_REPORT_URL"] = $"http://127.0.0.1:{port}/v1/report" }))
             {
                 var preview = tray.Call("GET", "/report/preview").Json;
@@ -33,6 +34,7 @@ public class ReportTests
                 var report = File.ReadAllText(Path.Combine(saved, json.GetProperty("reportId").GetString() + ".json"));
                 Assert.Contains("joined with tskey-[redacted] and authkey=[redacted]", report);
                 Assert.DoesNotContain("k3y", report);
+                Assert.DoesNotContain("s4ved", report);
                 Assert.Contains("it broke", File.ReadAllText(Path.Combine(saved, json.GetProperty("reportId").GetString() + ".meta.json")));
             }
 

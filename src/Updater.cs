@@ -432,6 +432,8 @@ sealed class Updater
 
         Config.SaveUpdateChannel(channel);
         UpdatePending = false;
+        lock (postponeGate)
+            postponedInstaller = null;
         Config.ClearUpdatePending();
         OnStateChanged?.Invoke();
 

@@ -35,11 +35,10 @@ public class UpdateTests
         File.WriteAllText(Path.Combine(dir, "tray.json"), JsonSerializer.Serialize(prefs));
     }
 
-    [Fact]
-    public void AnUpdateFoundWhileTheAgentIsBusyWaitsForAnIdleFrame()
+    /// <summary>Offers an update while the agent is busy reading a FIFO, until something is
+    /// written to the FIFO it returns; the update is held meanwhile.</summary>
+    static (string Fifo, string Installed) HoldAnUpdate(Tray tray)
     {
-        using var tray = WithAppcast();
-        // Reading a FIFO blocks the agent's walk of the folder until something is written to it.
         var folder = Directory.CreateDirectory(Path.Combine(tray.Root, "busy")).FullName;
         var fifo = Path.Combine(folder, "fifo");
         Process.Start("mkfifo", $"\"{fifo}\"")!.WaitForExit();
@@ -50,9 +49,33 @@ public class UpdateTests
         Assert.Equal(200, tray.Call("POST", "/update/install", new { now = false }).Status);
         Eventually(() => tray.Call("GET", "/update").Json.GetProperty("state").GetString() == "awaiting_idle", "the update is held");
         Assert.False(File.Exists(installed));
+        return (fifo, installed);
+    }
+
+    [Fact]
+    public void AnUpdateFoundWhileTheAgentIsBusyWaitsForAnIdleFrame()
+    {
+        using var tray = WithAppcast();
+        var (fifo, installed) = HoldAnUpdate(tray);
 
         File.WriteAllText(fifo, "done");
         Eventually(() => File.Exists(installed) && tray.HasExited, "installed and quit for it");
+    }
+
+    [Fact]
+    public void SwitchingChannelDropsTheUpdateHeldFromTheOldOne()
+    {
+        using var tray = WithAppcast();
+        var (fifo, installed) = HoldAnUpdate(tray);
+        // The new channel's feed offers nothing.
+        File.Delete(Appcast);
+
+        Assert.Equal(200, tray.Call("POST", "/update-channel", new { channel = "canary" }).Status);
+        Assert.Equal("idle", tray.Call("GET", "/update").Json.GetProperty("state").GetString());
+        File.WriteAllText(fifo, "done");
+        Eventually(() => !tray.Call("GET", "/status").Json.GetProperty("busy").GetBoolean(), "the agent is idle");
+        Thread.Sleep(1000);
+        Assert.False(File.Exists(installed) || tray.HasExited);
     }
 
     [Fact]

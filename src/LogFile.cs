@@ -53,7 +53,7 @@ sealed class LogFile
         if (string.IsNullOrEmpty(text)) return;
         // One timestamp for every line of a single call, so a multi-line entry stays grouped when
         // read back.
-        var stamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+        var stamp = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture);
         var sb = new StringBuilder();
         foreach (var line in text.Split('\n'))
         {
@@ -78,7 +78,8 @@ sealed class LogFile
                 if (written + bytes > MaxBytes)
                 {
                     Rotate(FilePath);
-                    written = 0;
+                    // A failed rotation leaves the file in place, so its size is read again.
+                    written = File.Exists(FilePath) ? new FileInfo(FilePath).Length : 0;
                 }
                 File.AppendAllText(FilePath, chunk);
                 written += bytes;

@@ -79,6 +79,7 @@ public class AgentTests
 
         Assert.Single(Regex.Matches(Log(), "notice: Hello: first"));
         // The window opened at the start, and once more for the popout.
+        Eventually(() => File.ReadAllLines(tray.DesktopLog).Length >= 2, "the popout's window");
         Assert.Equal(2, File.ReadAllLines(tray.DesktopLog).Length);
         Assert.Equal("chats", tray.Call("GET", "/status").Json.GetProperty("request").GetString());
     }

@@ -35,8 +35,8 @@ public class UpdateTests
         File.WriteAllText(Path.Combine(dir, "tray.json"), JsonSerializer.Serialize(prefs));
     }
 
-    /// <summary>Offers an update while the agent is busy reading a FIFO, until something is
-    /// written to the FIFO it returns; the update is held meanwhile.</summary>
+    /// <summary>Offers an update while the agent is busy and checks that it is held. Reading
+    /// the returned FIFO keeps the agent busy until something is written to it.</summary>
     static (string Fifo, string Installed) HoldAnUpdate(Tray tray)
     {
         var folder = Directory.CreateDirectory(Path.Combine(tray.Root, "busy")).FullName;
